@@ -47,9 +47,9 @@ public sealed class LaunchSettingsForm : AppWindow {
         Controls.Add(Ui.Label(Appearance.Choose("시작 방식을 선택해 주세요", "산책을 시작하기 전에"), 24, 20, 392, 38, 16f, true, false));
         Controls.Add(Ui.Label(Appearance.Choose("나중에도 트레이의 시작 설정에서 바꿀 수 있습니다.", "나중에도 시작 설정에서 바꿀 수 있어요."), 24, 66, 392, 38, 10f, false, true));
         AutoStart = new CheckBox { Text = Appearance.Choose("컴퓨터를 켜면 자동으로 시작", "컴퓨터를 켜면 함께 산책 시작하기"), Checked = autoStart,
-            Bounds = new System.Drawing.Rectangle(24, 116, 392, 32), Font = Ui.Font(9.5f, false) };
+            Bounds = new System.Drawing.Rectangle(24, 116, 392, 32), Font = Appearance.Font(9.5f, false) };
         CheckUpdates = new CheckBox { Text = Appearance.Choose("새 업데이트 자동 확인", "새 소식이 있으면 알려주기"), Checked = checkUpdates,
-            Bounds = new System.Drawing.Rectangle(24, 158, 392, 32), Font = Ui.Font(9.5f, false) };
+            Bounds = new System.Drawing.Rectangle(24, 158, 392, 32), Font = Appearance.Font(9.5f, false) };
         Controls.Add(AutoStart); Controls.Add(CheckUpdates);
         Controls.Add(Ui.Label(Appearance.Choose("업데이트는 확인 후 버튼을 눌러야 설치됩니다.", "새 버전은 물어보고, 좋다고 하면 준비할게요."), 24, 202, 392, 32, 9f, false, true));
         // The first-run dialog labels its button as a start action; otherwise it just saves.

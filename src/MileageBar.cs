@@ -75,7 +75,7 @@ namespace MouseMileage
             lightTheme = SystemAppearance.IsLight();
             appIcon = SystemAppearance.TrayIcon(lightTheme);
             Icon = appIcon;
-            menu = new ContextMenuStrip { ShowImageMargin = false, RenderMode = ToolStripRenderMode.System, Font = Ui.Font(9.5F, false) };
+            menu = new ContextMenuStrip { ShowImageMargin = false, RenderMode = ToolStripRenderMode.System, Font = Appearance.Font(9.5F, false) };
             menu.Items.Add(Appearance.Choose("주행거리 랭킹", "산책거리 랭킹"), null, delegate { OpenRecords(); });
             ToolStripMenuItem hide = new ToolStripMenuItem("위젯 숨기기");
             hide.Click += delegate
@@ -267,9 +267,9 @@ namespace MouseMileage
         {
             Text = Appearance.Choose("마우스 주행거리", "마우스 산책거리");
             menu.Items[0].Text = Appearance.Choose("주행거리 랭킹", "산책거리 랭킹");
-            menu.Font = Ui.Font(9.5F, false);
+            menu.Font = Appearance.Font(9.5F, false);
             menu.BackColor = Appearance.Paper;
-            menu.ForeColor = Ui.Ink;
+            menu.ForeColor = Appearance.Ink;
             Icon replacement = appIcon;
             appIcon = SystemAppearance.TrayIcon(lightTheme);
             Icon = appIcon;

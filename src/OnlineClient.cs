@@ -278,7 +278,7 @@ namespace MouseMileage {
     for(int i=0;i<Board.today.Length;i++)if(Board.today[i]!=null&&Board.today[i].id==AccountId)return i+1;return null; }
   }
   public string TodayRankText => TodayRank.HasValue ? TodayRank.Value.ToString(CultureInfo.InvariantCulture) + "위" : "—위";
-  public long LivePixels(int period) { // 0 today,1 week,2 all
+  public long LivePixels(int period = 0) { // 0 today,1 week,2 all
    long local=period==0?State.Today(CurrentUtc):period==1?State.Week(CurrentUtc):State.Total;
    if(Board==null||(period==0&&Board.day!=SyncSchedule.Day(CurrentUtc))||(period==1&&Board.weekStart!=SyncSchedule.Monday(CurrentUtc)))return local;
    RankRow[] rows=period==0?Board.today:period==1?Board.week:Board.total; RankRow me=rows==null?null:rows.FirstOrDefault(row=>row.id==AccountId);if(me==null)return local;

@@ -99,9 +99,9 @@ public sealed class RecordsForm : AppWindow {
   protected override void ApplyTheme() {
     Text = heading.Text = Appearance.Choose("주행거리 랭킹", "산책거리 랭킹");
     subtitle.Text = preview ? Appearance.Choose("디자인 미리보기 · 예시 순위입니다.", "미리보기 · 친구들의 실제 기록은 아니에요.") : Appearance.Choose("다른 사람들과 마우스 이동 거리를 비교하세요.", "마우스를 데리고, 오늘도 조금씩 산책해요.");
-    rows.BackgroundColor = Appearance.Paper; rows.GridColor = Ui.Line;
-    rows.DefaultCellStyle = new DataGridViewCellStyle { Font = Ui.Font(9.5f), ForeColor = Ui.Ink, BackColor = Appearance.Paper, SelectionForeColor = Ui.Ink, SelectionBackColor = Appearance.Paper, Padding = new Padding(8, 0, 8, 0) };
-    rows.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = Ui.Font(9f), ForeColor = Ui.Muted, BackColor = Ui.Soft, SelectionForeColor = Ui.Muted, SelectionBackColor = Ui.Soft, Padding = new Padding(8, 0, 8, 0), Alignment = DataGridViewContentAlignment.MiddleLeft };
+    rows.BackgroundColor = Appearance.Paper; rows.GridColor = Appearance.Line;
+    rows.DefaultCellStyle = new DataGridViewCellStyle { Font = Appearance.Font(9.5f), ForeColor = Appearance.Ink, BackColor = Appearance.Paper, SelectionForeColor = Appearance.Ink, SelectionBackColor = Appearance.Paper, Padding = new Padding(8, 0, 8, 0) };
+    rows.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { Font = Appearance.Font(9f), ForeColor = Appearance.Muted, BackColor = Appearance.Soft, SelectionForeColor = Appearance.Muted, SelectionBackColor = Appearance.Soft, Padding = new Padding(8, 0, 8, 0), Alignment = DataGridViewContentAlignment.MiddleLeft };
     groupTab.Text = Appearance.Choose("팀 랭킹", "산책 모임"); rows.Columns[2].HeaderText = Appearance.Choose("거리 (px)", "산책 (px)");
     // Theme texts feed into the rows and the empty message, so a full rebuild is forced.
     empty.BackColor = Appearance.Paper; renderedPeriod = -1; RefreshData();
@@ -197,8 +197,8 @@ public sealed class RecordsForm : AppWindow {
           if (mine) {
             var style = rows.Rows[at].DefaultCellStyle;
             // Selection colors match the highlight so clicking a row doesn't hide it.
-            style.BackColor = style.SelectionBackColor = Ui.Highlight;
-            style.ForeColor = style.SelectionForeColor = Ui.Accent;
+            style.BackColor = style.SelectionBackColor = Appearance.Highlight;
+            style.ForeColor = style.SelectionForeColor = Appearance.Accent;
           }
         }
       }
