@@ -61,7 +61,7 @@ namespace MouseMileage
         /// </summary>
         public static Label Label(string text, int x, int y, int w, int h, float size, bool bold = false, bool muted = false)
         {
-            var label = new Label { Text = text, Bounds = new Rectangle(x, y, w, h), BackColor = Color.Transparent };
+            var label = new ThemeLabel { Text = text, Bounds = new Rectangle(x, y, w, h), BackColor = Color.Transparent };
             Action apply = delegate { label.Font = Appearance.Font(size, bold); label.ForeColor = muted ? Appearance.Muted : Appearance.Ink; };
             apply();
             Appearance.Changed += apply;
@@ -93,7 +93,23 @@ namespace MouseMileage
         {
             if (!client.State.Enrolled || client.Busy) return client.Status;
             int seconds = client.SecondsUntilAutomatic(now);
-            return client.Status + "\n다음 자동 업데이트까지 " + (seconds >= 60 ? seconds / 60 + "분 " : "") + seconds % 60 + "초";
+            return client.Status + " · " + (seconds >= 60 ? seconds / 60 + "분 " : "") + seconds % 60 + "초 뒤 자동 업데이트";
+        }
+    }
+
+    /// <summary>
+    /// Draws its text through TextRenderer, which clips a line taller than the label rather than
+    /// leaving it out.
+    /// </summary>
+    public sealed class ThemeLabel : Label
+    {
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            int align = (int)TextAlign;
+            TextFormatFlags flags = TextFormatFlags.WordBreak
+                | ((align & 0x444) != 0 ? TextFormatFlags.Right : (align & 0x222) != 0 ? TextFormatFlags.HorizontalCenter : 0)
+                | (align >= 0x100 ? TextFormatFlags.Bottom : align >= 0x10 ? TextFormatFlags.VerticalCenter : 0);
+            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Enabled ? ForeColor : Appearance.Muted, flags);
         }
     }
 

@@ -70,6 +70,7 @@ namespace MouseMileage
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             TopMost = true;
+            StartPosition = FormStartPosition.Manual;
             AutoScaleMode = AutoScaleMode.None;
             ClientSize = new Size(208, 32);
             lightTheme = SystemAppearance.IsLight();
