@@ -93,7 +93,7 @@ namespace MouseMileage
         {
             if (!client.State.Enrolled || client.Busy) return client.Status;
             int seconds = client.SecondsUntilAutomatic(now);
-            return client.Status + " · " + (seconds >= 60 ? seconds / 60 + "분 " : "") + seconds % 60 + "초 뒤 자동 업데이트";
+            return client.Status + " · " + (seconds >= 60 ? seconds / 60 + "분 " : "") + seconds % 60 + "초 뒤 업데이트";
         }
     }
 

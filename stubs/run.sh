@@ -9,7 +9,7 @@ root="$(dirname "$here")"
 out="$here/.build"
 bash "$here/setup.sh"
 dotnet build "$root/src/MouseWalk.csproj" -v q -nologo -o "$out/app" >/dev/null
-cp "$out/libuser32.so" "$out/app/"
+cp --remove-destination "$out/libuser32.so" "$out/app/"
 echo '<configuration><dllmap dll="gdi32.dll" target="libuser32.so"/></configuration>' > "$out/app/MouseWalk.exe.config"
 started=()
 stop() { for p in "${started[@]}"; do kill "$p" 2>/dev/null || true; done; }

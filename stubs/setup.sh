@@ -28,5 +28,5 @@ if ! cmp -s "$out/ca.pem" /usr/local/share/ca-certificates/mouse-walk-stand-in.c
   cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1 || true
 fi
 grep -q "mouse-walk.example" /etc/hosts || echo "127.0.0.1 mouse-walk.example updates.example" >> /etc/hosts
-gcc -shared -fPIC -O2 -o "$out/libuser32.so" "$here/user32.c" -lX11 -lpthread -ldl
+gcc -shared -fPIC -O2 -Wl,-z,nodelete -o "$out/libuser32.so" "$here/user32.c" -lX11 -lpthread -ldl
 dotnet build "$here/server/server.csproj" -v q -nologo -o "$out/server" >/dev/null

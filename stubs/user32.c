@@ -5,7 +5,8 @@
  * - the cursor is the X pointer; RegisterRawInputDevices starts a thread that posts WM_INPUT to the
  *   registered window whenever the pointer moves, through Mono's _SWF_PostMessageAtom;
  * - UpdateLayeredWindow paints the bitmap selected into the source DC (a libgdiplus GpBitmap, which
- *   is what Mono's GetHbitmap hands back) onto the X window, blended over a plain taskbar colour. */
+ *   is what Mono's GetHbitmap hands back) onto the X window, blended over a plain taskbar colour.
+ * setup.sh links it with -z nodelete, since Mono may unload it at exit while the pointer thread runs. */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <dlfcn.h>
@@ -27,7 +28,8 @@ typedef struct { uint16_t page, usage; uint32_t flags; void *target; } RAWINPUTD
 typedef struct { uint32_t type, size; void *device; uintptr_t wparam; } RAWINPUTHEADER;
 typedef struct { void *bitmap; } DC;
 
-static Display *display;
+static Display *display, *watcher;
+static XErrorHandler mono_errors;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Window target;
 static int watching;
@@ -87,10 +89,15 @@ int GetCursorPos(POINT *point) {
     return ok;
 }
 
+/* Errors on this file's own connections (a window that closed meanwhile) are ignored here; others
+ * go on to Mono's handler, which must not be entered from the watcher thread. */
+static int ignore_own_errors(Display *d, XErrorEvent *error) {
+    return d == display || d == watcher || !mono_errors ? 0 : mono_errors(d, error);
+}
+
 /* Polls the pointer on a connection of its own and posts WM_INPUT when it has moved. */
 static void *watch_pointer(void *unused) {
-    Display *d = XOpenDisplay(NULL);
-    if (!d) return NULL;
+    Display *d = watcher;
     Atom post = XInternAtom(d, "_SWF_PostMessageAtom", False);
     int last_x = -1, last_y = -1;
     for (;;) {
@@ -122,9 +129,13 @@ static void *watch_pointer(void *unused) {
 int RegisterRawInputDevices(RAWINPUTDEVICE *devices, unsigned int count, unsigned int size) {
     pthread_t thread;
     if (count < 1 || !devices[0].target) return 0;
-    XInitThreads();
     target = (Window)(uintptr_t)devices[0].target;
     if (!watching) {
+        pthread_mutex_lock(&lock);
+        shared_display();
+        pthread_mutex_unlock(&lock);
+        if (!(watcher = XOpenDisplay(NULL))) return 0;
+        mono_errors = XSetErrorHandler(ignore_own_errors);
         if (pthread_create(&thread, NULL, watch_pointer, NULL) != 0) return 0;
         pthread_detach(thread);
         watching = 1;
