@@ -2,7 +2,8 @@
 # Starts MouseWalk on this Linux machine as its users start it on Windows: runs setup.sh, builds the
 # app, starts Xvfb (when there is no DISPLAY), trayer for the tray icon and the server stand-in (its
 # release folder is the app's own build folder unless RELEASES names another), then
-# `mono MouseWalk.exe "$@"` with the Windows stand-in; what it started stops when the app exits.
+# `mono MouseWalk.exe "$@"` with the Windows stand-in; what it started stops when the app exits
+# (and the copy an installed update restarts).
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 root="$(dirname "$here")"
@@ -27,4 +28,7 @@ if ! (echo > /dev/tcp/127.0.0.1/443) 2>/dev/null; then
   for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.2; done
 fi
 cd "$out/app"
-MONO_WINFORMS_XIM_STYLE=disabled LD_LIBRARY_PATH="$out/app${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" mono MouseWalk.exe "$@"
+MONO_WINFORMS_XIM_STYLE=disabled LD_LIBRARY_PATH="$out/app${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" mono MouseWalk.exe "$@" || status=$?
+# An installed update exits the app and restarts it through the updater; wait for both to end.
+while pgrep -f "updater.exe --apply-update|$out/app/MouseWalk.exe" >/dev/null; do sleep 1; done
+exit "${status:-0}"
