@@ -32,6 +32,18 @@ namespace MouseMileage
 
         protected virtual void ApplyTheme() { }
 
+        /// <summary>
+        /// Mono's DrawToBitmap leaves out the child controls, so there the shown window is copied
+        /// from the screen once its paint messages have run.
+        /// </summary>
+        public new void DrawToBitmap(Bitmap bitmap, Rectangle target)
+        {
+            if (Type.GetType("Mono.Runtime") == null) { base.DrawToBitmap(bitmap, target); return; }
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            using (Graphics g = Graphics.FromImage(bitmap)) g.CopyFromScreen(PointToScreen(Point.Empty), target.Location,
+                new Size(Math.Min(target.Width, ClientSize.Width), Math.Min(target.Height, ClientSize.Height)));
+        }
+
         public void ApplyAppearance()
         {
             if (IsDisposed) return;
