@@ -93,7 +93,8 @@ namespace MouseWalk.Tests
                 now = now.AddSeconds(10);
                 client.Record(50);
                 await client.Tick();
-                string published = live.Sent.Take();
+                string published;
+                Assert.True(live.Sent.TryTake(out published, 5000));
                 Assert.Contains("\"type\":\"publish\"", published);
                 Assert.Contains("\"pixels\":350", published);
 
