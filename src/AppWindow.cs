@@ -147,13 +147,7 @@ namespace MouseMileage
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Color back = !Enabled ? Appearance.Soft : accent ? Appearance.Accent : Appearance.Paper;
             Color text = !Enabled ? Appearance.Muted : accent ? Color.White : Appearance.Ink;
-            using (var shape = SystemAppearance.Rounded(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 6))
-            using (var fill = new SolidBrush(back))
-            using (var edge = new Pen(accent && Enabled ? Appearance.Accent : Appearance.Line))
-            {
-                g.FillPath(fill, shape);
-                g.DrawPath(edge, shape);
-            }
+            SystemAppearance.Card(g, new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 6, back, accent && Enabled ? Appearance.Accent : Appearance.Line);
             TextRenderer.DrawText(g, Text, Appearance.Font(9.5f, accent), ClientRectangle, text,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         }
@@ -214,13 +208,7 @@ namespace MouseMileage
             Graphics g = e.Graphics;
             g.Clear(Parent != null ? Parent.BackColor : Appearance.Background);
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var card = SystemAppearance.Rounded(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 10))
-            using (var fill = new SolidBrush(Appearance.Paper))
-            using (var edge = new Pen(Appearance.Line))
-            {
-                g.FillPath(fill, card);
-                g.DrawPath(edge, card);
-            }
+            SystemAppearance.Card(g, new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 10, Appearance.Paper, Appearance.Line);
             if (Appearance.Cute) SiteRabbit.Draw(g, new RectangleF(Width - 74, 10, 60, Height - 20));
             base.OnPaint(e);
         }

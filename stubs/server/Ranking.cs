@@ -150,11 +150,15 @@ sealed class Ranking
         team.Baselines[account] = AccountDays(account);
     }
 
+    /// <summary>The days from first through last; day keys are "yyyy-MM-dd", so string order is date order.</summary>
+    static IEnumerable<KeyValuePair<string, long>> Within(Dictionary<string, long> days, string first, string last) =>
+        days.Where(d => string.CompareOrdinal(d.Key, first) >= 0 && string.CompareOrdinal(d.Key, last) <= 0);
+
     /// <summary>What the account walked on the days from first through last since it joined.</summary>
     long TeamPart(Team team, string account, string first, string last)
     {
         var baseline = team.Baselines[account];
-        return AccountDays(account).Where(d => string.CompareOrdinal(d.Key, first) >= 0 && string.CompareOrdinal(d.Key, last) <= 0)
+        return Within(AccountDays(account), first, last)
             .Sum(d => Math.Max(0, d.Value - baseline.GetValueOrDefault(d.Key)));
     }
 
@@ -162,7 +166,7 @@ sealed class Ranking
     {
         string today = Today, monday = Monday;
         var accounts = devices.Values.Select(d => d.Account).Distinct().ToList();
-        long Period(string account, string first) => AccountDays(account).Where(d => string.CompareOrdinal(d.Key, first) >= 0 && string.CompareOrdinal(d.Key, today) <= 0).Sum(d => d.Value);
+        long Period(string account, string first) => Within(AccountDays(account), first, today).Sum(d => d.Value);
         long Total(string account) => devices.Values.Where(d => d.Account == account).Sum(d => d.Legacy + d.Days.Values.Sum());
         JsonArray Rows(Func<string, long> pixels) => new(accounts.Select(a => (a, p: pixels(a))).OrderByDescending(r => r.p)
             .Select(r => (JsonNode)new JsonObject { ["id"] = r.a, ["nickname"] = nicknames.GetValueOrDefault(r.a), ["pixels"] = r.p, ["members"] = 0 }).ToArray());
@@ -182,7 +186,7 @@ sealed class Ranking
             ["teamToday"] = TeamRows(today), ["teamWeek"] = TeamRows(monday), ["teamTotal"] = TeamRows(""),
             ["teams"] = new JsonArray(teams.Values.Select(t => (JsonNode)Info(t)).ToArray()), ["myTeam"] = Info(TeamOf(device.Account)),
             ["deviceToday"] = device.Days.GetValueOrDefault(today),
-            ["deviceWeek"] = device.Days.Where(d => string.CompareOrdinal(d.Key, monday) >= 0 && string.CompareOrdinal(d.Key, today) <= 0).Sum(d => d.Value),
+            ["deviceWeek"] = Within(device.Days, monday, today).Sum(d => d.Value),
             ["deviceTotal"] = device.Legacy + device.Days.Values.Sum(),
             ["checkpointSeconds"] = 600, ["intervalSeconds"] = 60
         };
