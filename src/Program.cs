@@ -26,9 +26,10 @@ namespace MouseMileage
                 }
                 return 0;
             }
+            // The test-folder mode (--smoke DIR) is the normal bar with its files in DIR, without dialogs or update checks.
             UpdateClient.Cleanup();
             Application.EnableVisualStyles();
-            Application.Run(new MileageBar(false));
+            Application.Run(new MileageBar(false, args.Length == 2 && args[0] == "--smoke" ? args[1] : null));
             return 0;
         }
     }
