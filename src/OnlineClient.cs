@@ -92,7 +92,7 @@ namespace MouseMileage {
      request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", State.Token);
      request.Content = new StringContent(json.Serialize(new { id = State.Id, kind = kind, code = code }), Encoding.UTF8, "application/json");
      using (var response = await http.SendAsync(request)) {
-      var text = await response.Content.ReadAsStringAsync(); var data = json.Deserialize<Dictionary<string, object>>(text);
+      var text = await response.Content.ReadAsStringAsync(); Dictionary<string, object> data = null; try { data = json.Deserialize<Dictionary<string, object>>(text); } catch { } if (data == null) data = new Dictionary<string, object>();
       if (!response.IsSuccessStatusCode || !data.ContainsKey("ok") || !(bool)data["ok"]) throw new InvalidOperationException(data.ContainsKey("error") ? (string)data["error"] : "연결하지 못했어요.");
       if (data.ContainsKey("code")) returned = (string)data["code"];
      }
