@@ -13,9 +13,9 @@ namespace MouseMileage
     public static class Appearance
     {
         static string path;
-        static Action co;
+        static Action changed;
         public static bool Cute { get; private set; }
-        public static event Action Changed { add { co += value; } remove { co -= value; } }
+        public static event Action Changed { add { changed += value; } remove { changed -= value; } }
 
         public static string Choose(string plain, string cute) { return Cute ? cute : plain; }
 
@@ -43,7 +43,7 @@ namespace MouseMileage
             // Load, the choice is kept only in memory.
             if (path != null) AtomicFile.Write(path, new XElement("appearance", new XElement("theme", value ? "walk" : "system")).ToString());
             Cute = value;
-            if (co != null) co();
+            if (changed != null) changed();
         }
 
         public static Color Background { get { return Cute ? Color.FromArgb(241, 233, 217) : Color.White; } }

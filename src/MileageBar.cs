@@ -256,12 +256,12 @@ namespace MouseMileage
             bool next = SystemAppearance.IsLight();
             if (next == lightTheme) return;
             lightTheme = next;
-            Icon replacement = appIcon;
+            Icon previous = appIcon;
             appIcon = SystemAppearance.TrayIcon(lightTheme);
             Icon = appIcon;
             tray.Icon = appIcon;
             // The old icon is disposed only after both the form and the tray point to the new one.
-            replacement.Dispose();
+            previous.Dispose();
         }
 
         private void ApplyAppearance()
@@ -271,13 +271,13 @@ namespace MouseMileage
             menu.Font = Appearance.Font(9.5F, false);
             menu.BackColor = Appearance.Paper;
             menu.ForeColor = Appearance.Ink;
-            Icon replacement = appIcon;
+            Icon previous = appIcon;
             appIcon = SystemAppearance.TrayIcon(lightTheme);
             Icon = appIcon;
             tray.Icon = appIcon;
             // appIcon already holds an icon when the constructor first calls this, but the null
             // check allows the method to run before one exists.
-            if (replacement != null) replacement.Dispose();
+            if (previous != null) previous.Dispose();
             if (IsHandleCreated) RenderOverlay();
         }
 
