@@ -35,28 +35,28 @@ namespace MouseMileage
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using (var ink = new Pen(ColorTranslator.FromHtml("#82694f"), 1.8f){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round,LineJoin=System.Drawing.Drawing2D.LineJoin.Round})
             using (var fill = new SolidBrush(ColorTranslator.FromHtml("#fff7de")))
-            using (var belly = new SolidBrush(ColorTranslator.FromHtml("#695442")))
-            using (var head = new System.Drawing.Drawing2D.GraphicsPath())
+            using (var eye = new SolidBrush(ColorTranslator.FromHtml("#695442")))
+            using (var ears = new System.Drawing.Drawing2D.GraphicsPath())
             using (var body = new System.Drawing.Drawing2D.GraphicsPath())
-            using (var tail = new System.Drawing.Drawing2D.GraphicsPath())
+            using (var mouth = new System.Drawing.Drawing2D.GraphicsPath())
             {
                 var p = new PointF(17, 30);
                 // StartFigure keeps the two ears as separate outlines instead of joining them with
                 // a line.
-                Q(head, ref p, 5, 0, 16, 3); Q(head, ref p, 26, 6, 25, 28); head.StartFigure();
-                p = new PointF(34, 28); Q(head, ref p, 34, 0, 44, 4); Q(head, ref p, 53, 11, 43, 31);
-                g.FillPath(fill, head); g.DrawPath(ink, head);
+                Q(ears, ref p, 5, 0, 16, 3); Q(ears, ref p, 26, 6, 25, 28); ears.StartFigure();
+                p = new PointF(34, 28); Q(ears, ref p, 34, 0, 44, 4); Q(ears, ref p, 53, 11, 43, 31);
+                g.FillPath(fill, ears); g.DrawPath(ink, ears);
                 // AddLine does not move p, so p is set to the line's end before the next curve.
                 p = new PointF(9, 45); Q(body, ref p, 7, 25, 30, 25); Q(body, ref p, 53, 25, 51, 46); body.AddLine(p, new PointF(48, 61)); p = new PointF(48, 61);
                 Q(body, ref p, 30, 71, 12, 61); body.CloseFigure();
                 g.FillPath(fill, body); g.DrawPath(ink, body);
                 foreach (float x in new[] { 22f, 38f })
                 {
-                    float cx = x; g.FillEllipse(belly, cx - 1.6f, 41.4f, 3.2f, 3.2f); g.DrawEllipse(ink, cx - 1.6f, 41.4f, 3.2f, 3.2f);
+                    g.FillEllipse(eye, x - 1.6f, 41.4f, 3.2f, 3.2f); g.DrawEllipse(ink, x - 1.6f, 41.4f, 3.2f, 3.2f);
                 }
-                p = new PointF(27, 50); Q(tail, ref p, 30, 54, 33, 50); g.DrawPath(ink, tail);
+                p = new PointF(27, 50); Q(mouth, ref p, 30, 54, 33, 50); g.DrawPath(ink, mouth);
                 g.DrawLine(ink, 19, 64, 15, 68); g.DrawLine(ink, 40, 64, 45, 67);
-                using (var muzzle = new Pen(ColorTranslator.FromHtml("#dfa999"), 3){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round}) { g.DrawLine(muzzle, 14, 50, 19, 50); g.DrawLine(muzzle, 41, 50, 46, 50); }
+                using (var blush = new Pen(ColorTranslator.FromHtml("#dfa999"), 3){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round}) { g.DrawLine(blush, 14, 50, 19, 50); g.DrawLine(blush, 41, 50, 46, 50); }
             }
             g.Restore(state);
         }
