@@ -227,8 +227,7 @@ namespace MouseMileage {
      var reply = json.Deserialize<BoardReply>(message.Text);
      if (reply == null) throw new InvalidDataException();
      if (reply.type == "error" || !string.IsNullOrEmpty(reply.error)) {
-      var error = reply.error ?? "실시간 연결을 다시 준비하고 있어요.";
-      LiveFailed(error);
+      LiveFailed(reply.error ?? "실시간 연결을 다시 준비하고 있어요.");
       if (reply.code == "USER_DISABLED" || reply.code == "UNAUTHORIZED") { liveSupported = false; Offline = false; }
       continue;
      }
